@@ -9,7 +9,9 @@ namespace HesabdarPC
         static void Main()
         {
             ApplicationConfiguration.Initialize();
+#if NET
             Application.SetHighDpiMode(HighDpiMode.PerMonitorV2);
+#endif
             Application.Run(new MainForm());
         }
     }
